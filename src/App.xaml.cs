@@ -110,7 +110,7 @@ namespace SimpleImageConverter
                         outPath = Path.Combine(outDir, $"{baseName}{vm.FilenameSuffix}({count++}).{ext}");
                     }
 
-                    await converter.ConvertImageToFileAsync(filePath, outPath, vm);
+                    await converter.ConvertImageToFileAsync(filePath, outPath, vm, System.Threading.CancellationToken.None);
                 }
 
                 // 完了通知音

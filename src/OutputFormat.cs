@@ -1,0 +1,4 @@
+namespace SimpleImageConverter
+{
+    public enum OutputFormat { AVIF, WebP, JPEG, PNG, GIF, ICO }
+}

@@ -1,0 +1,4 @@
+namespace SimpleImageConverter
+{
+    public enum PdfPageMode { All, Single, Range }
+}

@@ -1,0 +1,4 @@
+namespace SimpleImageConverter
+{
+    public enum PixelSizeMode { FitWidth, FitHeight, Custom }
+}

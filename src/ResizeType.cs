@@ -1,0 +1,4 @@
+namespace SimpleImageConverter
+{
+    public enum ResizeType { Pixel, Percent, AspectRatio }
+}
