@@ -165,12 +165,14 @@ namespace SimpleImageConverter
 
             if (wm.Width > 0 && wm.Height > 0)
             {
-                // Opacity is clamped to 0-100 and then scales the existing alpha. For example, 50
-                // halves the alpha of each pixel.
+                // Opacity is clamped to 0-100 and then scales the alpha, which an image without
+                // one (JPEG, BMP) first gets as opaque. For example, 50 halves the alpha of each
+                // pixel.
+                wm.Alpha(AlphaAction.Set);
                 wm.Evaluate(Channels.Alpha, EvaluateOperator.Multiply, Math.Clamp(settings.WmOpacity, 0, 100) / 100.0);
-                // The gravity sets the anchor and the padding offsets inward from it, e.g. padding
-                // 20 gives "+20+20".
-                image.Composite(wm, settings.WmPosition, CompositeOperator.Over, $"+{settings.WmPadding}+{settings.WmPadding}");
+                // The gravity sets the anchor and the padding offsets inward from it by the same
+                // amount on both axes.
+                image.Composite(wm, settings.WmPosition, settings.WmPadding, settings.WmPadding, CompositeOperator.Over);
             }
         }
 
@@ -412,7 +414,8 @@ namespace SimpleImageConverter
                 saveData.Position = 0;
                 // The encoded output is decoded again, so the preview shows compression artifacts,
                 // and it is then written as PNG for display.
-                using var displayResult = new MagickImage(saveData);
+                // An ICO stream has no signature that the decoder detects, so its format is named.
+                using var displayResult = settings.SelectedFormat == OutputFormat.ICO ? new MagickImage(saveData, MagickFormat.Icon) : new MagickImage(saveData);
                 using var pngForDisplay = new MemoryStream();
                 displayResult.Write(pngForDisplay, MagickFormat.Png);
                 result.DisplayProcessedBytes = pngForDisplay.ToArray();

@@ -46,4 +46,16 @@ public class PreviewTests
         Assert.True(result.ProcessedWidth > result.ProcessedHeight);
     }
 
+    [Fact]
+    public async Task Preview_with_ico_chosen_estimates_the_icon_and_shows_it()
+    {
+        var vm = TestSettings.Create();
+        vm.SelectedFormat = OutputFormat.ICO;
+        var input = TestSettings.Photo(_dir);
+
+        var result = await _service.GeneratePreviewAsync(input, new FileInfo(input).Length, vm);
+
+        Assert.True(result.EstimatedOutputSizeBytes > 0);
+        using var processed = Display(result.DisplayProcessedBytes);
+    }
 }
