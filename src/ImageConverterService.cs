@@ -293,7 +293,7 @@ namespace SimpleImageConverter
                 // full image. The collection disposes the frames it holds.
                 var src = new MagickImage(inputPath);
                 ProcessImage(src, settings);
-                src.Resize((uint)size, (uint)size);
+                src.Resize(new MagickGeometry((uint)size, (uint)size) { IgnoreAspectRatio = true });
                 src.Format = MagickFormat.Icon;
                 collection.Add(src);
             }
@@ -393,7 +393,7 @@ namespace SimpleImageConverter
                     foreach (int size in sizes)
                     {
                         var img = (MagickImage)sessionImage.Clone();
-                        img.Resize((uint)size, (uint)size);
+                        img.Resize(new MagickGeometry((uint)size, (uint)size) { IgnoreAspectRatio = true });
                         img.Format = MagickFormat.Icon;
                         ico.Add(img);
                     }

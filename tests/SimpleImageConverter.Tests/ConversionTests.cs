@@ -85,8 +85,9 @@ public class ConversionTests
 
         using var frames = new MagickImageCollection(checkedSizes);
         Assert.Equal(new uint[] { 16, 32, 48, 256 }, frames.Select(f => f.Width).Order());
+        Assert.All(frames, f => Assert.Equal(f.Width, f.Height));
         using var single = new MagickImageCollection(noneChecked);
-        Assert.Equal(32u, single.Single().Width);
+        Assert.Equal((32u, 32u), (single.Single().Width, single.Single().Height));
     }
 
     [Fact]
