@@ -437,6 +437,9 @@ namespace SimpleImageConverter
             int processedCount = 0;
 
             string primaryOutputDir = "";
+            // Output paths already chosen by this run, so two sources with the same base name
+            // never get the same output path.
+            var reservedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             try
             {
@@ -447,7 +450,9 @@ namespace SimpleImageConverter
                     CancellationToken = token
                 };
 
-                await Parallel.ForEachAsync(ImageFiles, options, async (file, ct) =>
+                // A copy is enumerated, so removing or dropping files during the run changes no
+                // list that the workers are reading.
+                await Parallel.ForEachAsync(ImageFiles.ToList(), options, async (file, ct) =>
                 {
                     file.Status = "変換中...";
                     try
@@ -479,12 +484,15 @@ namespace SimpleImageConverter
                         string outputFilePath = System.IO.Path.Combine(outputDir, $"{fileName}{FilenameSuffix}.{extension}");
 
                         // The name is never overwritten. With "photo_converted.jpeg" already
-                        // present, the output becomes "photo_converted(1).jpeg", then "(2)" and so
-                        // on.
+                        // present or taken by another file of this run, the output becomes
+                        // "photo_converted(1).jpeg", then "(2)" and so on.
                         int count = 1;
-                        while (System.IO.File.Exists(outputFilePath))
+                        lock (reservedPaths)
                         {
-                            outputFilePath = System.IO.Path.Combine(outputDir, $"{fileName}{FilenameSuffix}({count++}).{extension}");
+                            while (System.IO.File.Exists(outputFilePath) || !reservedPaths.Add(outputFilePath))
+                            {
+                                outputFilePath = System.IO.Path.Combine(outputDir, $"{fileName}{FilenameSuffix}({count++}).{extension}");
+                            }
                         }
 
                         await _converterService.ConvertImageToFileAsync(file.FilePath, outputFilePath, this, ct);
