@@ -21,7 +21,7 @@ namespace SimpleImageConverter
         {
             if (value is bool b && b && parameter != null)
             {
-                return Enum.Parse(targetType, parameter.ToString()!);
+                return Enum.Parse(targetType, parameter.ToString()!, true);
             }
             // Unchecking returns DoNothing so only the button that becomes checked writes the
             // value.

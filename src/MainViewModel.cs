@@ -684,12 +684,12 @@ namespace SimpleImageConverter
 
             // Saving under an existing name replaces that preset without asking.
             _presets[name] = AppSettings.FromViewModel(this);
-            SavePresets();
+            bool saved = SavePresets();
             LoadPresetNames();
             // The selection is set after the name list is rebuilt. Applying the preset here writes
             // back the values that were just captured.
             SelectedPresetName = name;
-            System.Windows.MessageBox.Show("プリセット '" + name + "' を保存しました。", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (saved) System.Windows.MessageBox.Show("プリセット '" + name + "' を保存しました。", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void DeletePreset()
@@ -881,7 +881,7 @@ namespace SimpleImageConverter
             }
         }
 
-        private void SavePresets()
+        private bool SavePresets()
         {
             try
             {
@@ -889,10 +889,13 @@ namespace SimpleImageConverter
                 options.Converters.Add(new JsonStringEnumConverter());
                 string json = JsonSerializer.Serialize(_presets, options);
                 File.WriteAllText(PRESETS_FILE, json);
+                return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // 保存失敗を無視
+                System.Windows.MessageBox.Show($"プリセットの保存に失敗しました:\n{ex.Message}",
+                                               "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
