@@ -56,7 +56,7 @@ namespace SimpleImageConverter
                 using (var shellKey = Registry.CurrentUser.CreateSubKey($@"{SUBMENU_KEY_PATH}\shell"))
                 {
                     int index = 1;
-                    foreach (var preset in presets.Keys)
+                    foreach (var presetName in presets.Keys)
                     {
                         // Two-digit numbering keeps Explorer's alphabetical sort in preset order
                         // up to 99 entries.
@@ -64,8 +64,8 @@ namespace SimpleImageConverter
                         using (var presetKey = shellKey.CreateSubKey(itemKey))
                         {
                             if (presetKey == null) continue;
-                            presetKey.SetValue("", $"⚡ {preset} で変換");
-                            presetKey.SetValue("MUIVerb", $"⚡ {preset} で変換");
+                            presetKey.SetValue("", $"⚡ {presetName} で変換");
+                            presetKey.SetValue("MUIVerb", $"⚡ {presetName} で変換");
                             presetKey.SetValue("Icon", $"\"{exePath}\"");
                             
                             using (var commandKey = presetKey.CreateSubKey("command"))
@@ -74,7 +74,7 @@ namespace SimpleImageConverter
                                 {
                                     // %1 passes one file per invocation, so selecting several
                                     // files starts one process per file.
-                                    commandKey.SetValue("", $"\"{exePath}\" --preset \"{EscapeArgument(preset)}\" \"%1\"");
+                                    commandKey.SetValue("", $"\"{exePath}\" --preset \"{EscapeArgument(presetName)}\" \"%1\"");
                                 }
                             }
                         }

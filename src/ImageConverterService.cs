@@ -374,11 +374,11 @@ namespace SimpleImageConverter
                 baseStream.Position = 0;
                 // The same PNG is processed here as in conversion, so the estimate reflects the
                 // intermediate PNG rather than the original file's metadata.
-                using var sessionImage = new MagickImage(baseStream);
-                ProcessImage(sessionImage, settings);
+                using var processedImage = new MagickImage(baseStream);
+                ProcessImage(processedImage, settings);
 
-                result.ProcessedWidth = (int)sessionImage.Width;
-                result.ProcessedHeight = (int)sessionImage.Height;
+                result.ProcessedWidth = (int)processedImage.Width;
+                result.ProcessedHeight = (int)processedImage.Height;
 
                 // 保存フォーマット変換と重みの計測
                 using var saveData = new MemoryStream();
@@ -392,7 +392,7 @@ namespace SimpleImageConverter
 
                     foreach (int size in sizes)
                     {
-                        var img = (MagickImage)sessionImage.Clone();
+                        var img = (MagickImage)processedImage.Clone();
                         img.Resize(new MagickGeometry((uint)size, (uint)size) { IgnoreAspectRatio = true });
                         img.Format = MagickFormat.Icon;
                         ico.Add(img);
@@ -401,7 +401,7 @@ namespace SimpleImageConverter
                 }
                 else
                 {
-                    using var clone = (MagickImage)sessionImage.Clone();
+                    using var clone = (MagickImage)processedImage.Clone();
                     SetSaveOptions(clone, settings);
                     clone.Write(saveData);
                 }

@@ -628,8 +628,8 @@ namespace SimpleImageConverter
             {
                 // The byte size goes along with the path, and the service receives the whole view
                 // model to read the current options from.
-                var bitmap = await _converterService.GeneratePreviewAsync(SelectedFile.FilePath, SelectedFile.ByteSize, this);
-                var previewWindow = new PreviewWindow(bitmap, SelectedFile.FileName)
+                var preview = await _converterService.GeneratePreviewAsync(SelectedFile.FilePath, SelectedFile.ByteSize, this);
+                var previewWindow = new PreviewWindow(preview, SelectedFile.FileName)
                 {
                     Owner = Application.Current.MainWindow
                 };
