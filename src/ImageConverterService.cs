@@ -392,7 +392,7 @@ namespace SimpleImageConverter
 
                     foreach (int size in sizes)
                     {
-                        var img = (MagickImage)processedImage.Clone();
+                        var img = processedImage.Clone();
                         img.Resize(new MagickGeometry((uint)size, (uint)size) { IgnoreAspectRatio = true });
                         img.Format = MagickFormat.Icon;
                         ico.Add(img);
