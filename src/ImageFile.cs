@@ -18,7 +18,6 @@ namespace SimpleImageConverter
             FileName = Path.GetFileName(filePath);
             ByteSize = fileSize;
 
-            // バイナリサイズ計算の精緻化（1024ベース）
             if (fileSize < 1024 * 1024)
             {
                 // Sizes use base 1024. For example, 1536 bytes shows as "1.5 KB", and anything

@@ -358,18 +358,18 @@ namespace SimpleImageConverter
             SaveCurrentSettingsCommand = new RelayCommand(SaveCurrentSettings);
             OpenLastOutputDirectoryCommand = new RelayCommand(OpenLastOutputDirectory);
 
-            // 🎨 色選択コマンドの初期化
+            // 色選択コマンドの初期化
             PickWmColorCommand = new RelayCommand(PickWmColor);
             SetQuickColorCommand = new RelayCommand<string?>(hex =>
             {
                 if (!string.IsNullOrEmpty(hex)) WmColor = hex;
             });
 
-            // 🪟 Windows右クリックメニュー登録コマンドを初期化
+            // Windows右クリックメニュー登録コマンドを初期化
             RegisterContextMenuCommand = new RelayCommand(RegisterContextMenu);
             UnregisterContextMenuCommand = new RelayCommand(UnregisterContextMenu);
 
-            // 🌟 リストから個別に削除・場所を開く・アプリで開く
+            // リストから個別に削除・場所を開く・アプリで開く
             RemoveSingleFileCommand = new RelayCommand<ImageFile?>(f => { if (f != null) ImageFiles.Remove(f); });
             OpenFileLocationCommand = new RelayCommand<ImageFile?>(f =>
             {
@@ -382,7 +382,7 @@ namespace SimpleImageConverter
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(f.FilePath) { UseShellExecute = true });
             });
 
-            // --- システムフォントを動的に取得する処理を実装 ---
+            // システムフォント一覧を取得
             var japaneseCulture = System.Windows.Markup.XmlLanguage.GetLanguage("ja-JP");
             // Families with a Japanese name are listed under that name, and the rest under their
             // source name. Distinct removes families that map to the same display name.
@@ -660,7 +660,7 @@ namespace SimpleImageConverter
             if (dialog.ShowDialog(Application.Current.MainWindow) == true)
             {
                 CustomOutputDirectory = dialog.SelectedPath;
-                // ✅ フォルダを選択したら自動で「指定フォルダに出力」に切り替える
+                // フォルダを選択したら自動で「指定フォルダに出力」に切り替える
                 OutputToCustomFolder = true;
             }
         }
